@@ -224,7 +224,7 @@ internal class Wizard : Form
             dir = Path.Combine(dir, "Orbi");
         else
             dir = dir.TrimEnd('\\');
-        if (Directory.Exists(dir) && Directory.GetFileSystemEntries(dir).Length > 0 && !File.Exists(Path.Combine(dir, @"orbi\Orbi.pyw")))
+        if (Directory.Exists(dir) && Directory.GetFileSystemEntries(dir).Length > 0 && !File.Exists(Path.Combine(dir, "orbi", "Orbi.pyw")))
         {
             MessageBox.Show(this, T("That folder already has other files. Choose an empty folder.", "Kansiossa on jo muita tiedostoja. Valitse tyhjä kansio."), Text);
             return false;
@@ -286,6 +286,7 @@ internal class Wizard : Form
         };
         p.Exited += delegate
         {
+            p.WaitForExit(); // lets the output's last lines in before the page changes
             BeginInvoke(new Action(delegate
             {
                 if (p.ExitCode == 0) { bar.Value = bar.Maximum; Show(3); }
@@ -311,7 +312,7 @@ internal class Wizard : Form
 
     private void Finish()
     {
-        string exe = Path.Combine(installDir, @"orbi\Orbi.exe");
+        string exe = Path.Combine(installDir, "orbi", "Orbi.exe");
         if (!signIn.Checked) { if (startOrbi.Checked) Launch(exe); Close(); return; }
         next.Enabled = false;
         startOrbi.Enabled = signIn.Enabled = false;
