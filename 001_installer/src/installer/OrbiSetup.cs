@@ -125,8 +125,8 @@ internal class Wizard : Form
         Controls.AddRange(new Control[] { back, next, cancel });
         AcceptButton = next;
 
-        string docs = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        folder.Text = Path.Combine(docs, "Orbi");
+        string localApp = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        folder.Text = Path.Combine(localApp, "Orbi");
 
         FormClosing += delegate(object s, FormClosingEventArgs e)
         {
