@@ -251,7 +251,7 @@ internal class Wizard : Form
             ZipFile.ExtractToDirectory(zip, Path.Combine(tmp, "Orbi"));
             File.Delete(zip);
         }
-        catch (Exception ex) { log.AppendLine(ex.ToString()); Show(page = 4); return; }
+        catch (Exception ex) { log.AppendLine(ex.ToString()); Show(4); return; }
 
         Process p = Hidden(Path.Combine(tmp, @"Orbi\files\installer\install.ps1"),
             "-NoPause -NoStart -SkipSignIn -InstallDir \"" + installDir + "\"");
